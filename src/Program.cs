@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using nstC604;
 
 internal static class Program {
     /// <summary>
