@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -87,7 +88,7 @@ public class ViewTests {
     }
     private static bool Numeric(XElement element, string attribute) {
         double value;
-        return double.TryParse((string)element.Attribute(attribute), System.Globalization.NumberStyles.Float,
-                               System.Globalization.CultureInfo.InvariantCulture, out value);
+        return double.TryParse((string)element.Attribute(attribute), NumberStyles.Float,
+                               CultureInfo.InvariantCulture, out value);
     }
 }
