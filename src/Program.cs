@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using nstC604;
+using Setup;
 
 internal static class Program {
     /// <summary>

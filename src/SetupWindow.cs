@@ -27,7 +27,7 @@ using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using JavaScriptSerializer = System.Web.Script.Serialization.JavaScriptSerializer;
 
-namespace nstC604 {
+namespace Setup {
 internal sealed class SetupWindow {
     [StructLayout(LayoutKind.Sequential)]
     private struct ClientRect {
