@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -19,11 +17,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
-using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using JavaScriptSerializer = System.Web.Script.Serialization.JavaScriptSerializer;
 
@@ -225,13 +219,13 @@ internal sealed class SetupWindow {
             try {
                 var document = new JavaScriptSerializer().DeserializeObject(
                     File.ReadAllText(settings)) as
-                    System.Collections.Generic.IDictionary<string, object>;
+                    IDictionary<string, object>;
                 object game;
                 object directory;
                 if (document != null
                     && document.TryGetValue("game", out game)
-                    && game is System.Collections.Generic.IDictionary<string, object>
-                    && ((System.Collections.Generic.IDictionary<string, object>)game)
+                    && game is IDictionary<string, object>
+                    && ((IDictionary<string, object>)game)
                         .TryGetValue("directory", out directory)
                     && directory is string) {
                     // The directory stored in the settings file wins. Any unreadable, malformed or
@@ -862,8 +856,7 @@ internal sealed class SetupWindow {
             timer.Start();
             // Only the request path crosses to the pool thread; the UI stays responsive while the
             // worker runs.
-            var process = Task.Run(() => RunInstaller(request));
-            int exitCode = await process;
+            int exitCode = await Task.Run(() => RunInstaller(request));
             string stage = ReadStatus(request);
             // A "done:N" status carries the number of games the worker found.
             bool scanned = stage.StartsWith("done:", StringComparison.Ordinal);
