@@ -51,7 +51,7 @@ internal sealed class SetupWindow {
     internal int Result { get; private set; }
     private readonly bool zh = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh";
     private readonly bool uninstall, updating, installed;
-    private readonly string engine, install, data, binary, defaultGamePath;
+    private readonly string installer, install, data, binary, defaultGamePath;
     private bool busy, succeeded, transitioning;
     private int page, lastCheckpoint;
     private Rectangle progressGleam;
@@ -62,14 +62,14 @@ internal sealed class SetupWindow {
         // args[5].
         uninstall = args[0] == "remove";
         updating = args[0] == "update";
-        engine = Path.GetFullPath(args[1]);
+        installer = Path.GetFullPath(args[1]);
         install = Path.GetFullPath(args[2]);
         data = Path.GetFullPath(args[3]);
         binary = Path.GetFileName(args[4]);
         if (string.IsNullOrEmpty(binary)
-            || !File.Exists(engine)
+            || !File.Exists(installer)
             || uninstall && !string.Equals(
-                engine,
+                installer,
                 Path.Combine(install, "uninstall.exe"),
                 StringComparison.OrdinalIgnoreCase
             )) {
@@ -769,12 +769,12 @@ internal sealed class SetupWindow {
         } catch (IOException) { return ""; }
     }
     private int RunInstaller(string request) {
-        string program = engine;
+        string program = installer;
         if (uninstall) {
             program = Path.Combine(Path.GetDirectoryName(request), "uninstall-worker.exe");
             // NSIS offers no safe in-place self-deletion, so uninstall through a temporary
             // copy while the worker removes the real directory and Windows integration.
-            File.Copy(engine, program);
+            File.Copy(installer, program);
         }
         var info = new ProcessStartInfo(program) {
             Arguments = uninstall ? "/S /LUMI_WORKER _?=" + install
